@@ -417,7 +417,7 @@ public class DataSet
         order = LoadData<List<config_order>>("config_order");
         up(0.72f, "loading 72%");
         yield return null;
-        up(0.75f, "loading 70%");
+        up(0.75f, "loading 75%");
         yield return null;
         
         
