@@ -65,41 +65,44 @@ public class UpdateServer
 
     private void Serve()
     {
-        while (true)
+        while (listener.IsListening)
         {
-            HttpListenerContext context;
             try
             {
-                context = listener.GetContext();
+                Answer(listener.GetContext());
             }
             catch (Exception)
             {
-                return;
+                // Stopped, or the client went away.
             }
-            string path = context.Request.Url.AbsolutePath.TrimStart('/');
-            Log("GET " + context.Request.Url.PathAndQuery);
-            byte[] body = null;
-            if (path == "GetServerList")
-            {
-                body = Encoding.UTF8.GetBytes(server_list);
-            }
-            else if (path == "GetNotice")
-            {
-                Log("notice type " + context.Request.QueryString["type"]);
-                body = Encoding.UTF8.GetBytes(notice);
-            }
-            else if (path == "Android/crc.txt")
-            {
-                body = Encoding.UTF8.GetBytes(CrcList());
-            }
-            else if (path.StartsWith("Android/"))
-            {
-                Files().TryGetValue(path.Substring("Android/".Length), out body);
-            }
-            context.Response.StatusCode = body == null ? 404 : 200;
-            if (body != null) context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
         }
+    }
+
+    private void Answer(HttpListenerContext context)
+    {
+        string path = context.Request.Url.AbsolutePath.TrimStart('/');
+        Log("GET " + context.Request.Url.PathAndQuery);
+        byte[] body = null;
+        if (path == "GetServerList")
+        {
+            body = Encoding.UTF8.GetBytes(server_list);
+        }
+        else if (path == "GetNotice")
+        {
+            Log("notice type " + context.Request.QueryString["type"]);
+            body = Encoding.UTF8.GetBytes(notice);
+        }
+        else if (path == "Android/crc.txt")
+        {
+            body = Encoding.UTF8.GetBytes(CrcList());
+        }
+        else if (path.StartsWith("Android/"))
+        {
+            Files().TryGetValue(path.Substring("Android/".Length), out body);
+        }
+        context.Response.StatusCode = body == null ? 404 : 200;
+        if (body != null) context.Response.OutputStream.Write(body, 0, body.Length);
+        context.Response.Close();
     }
 
     private void Log(string line)
