@@ -98,7 +98,8 @@ public class UpdateServer
         }
         else if (path.StartsWith("Android/"))
         {
-            Files().TryGetValue(path.Substring("Android/".Length), out body);
+            string file;
+            if (Files().TryGetValue(path.Substring("Android/".Length), out file)) body = Read(file);
         }
         context.Response.StatusCode = body == null ? 404 : 200;
         if (body != null) context.Response.OutputStream.Write(body, 0, body.Length);
@@ -123,25 +124,31 @@ public class UpdateServer
         return new JsonObject { ["name"] = name, ["ip"] = "127.0.0.1", ["port"] = gamePort, ["test"] = test };
     }
 
-    /// <summary>The files served under Android/, by name.</summary>
-    private Dictionary<string, byte[]> Files()
+    /// <summary>The paths of the files served under Android/, by name; Data.unity3d is in memory and has none.</summary>
+    private Dictionary<string, string> Files()
     {
-        Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
-        files["Data.unity3d"] = bundle;
+        Dictionary<string, string> files = new Dictionary<string, string>();
+        files["Data.unity3d"] = null;
         if (!Directory.Exists(androidDir)) return files;
         foreach (string file in Directory.GetFiles(androidDir, "*", SearchOption.AllDirectories))
         {
-            files[Path.GetRelativePath(androidDir, file).Replace('\\', '/')] = File.ReadAllBytes(file);
+            files[Path.GetRelativePath(androidDir, file).Replace('\\', '/')] = file;
         }
         return files;
+    }
+
+    private byte[] Read(string path)
+    {
+        return path == null ? bundle : File.ReadAllBytes(path);
     }
 
     private string CrcList()
     {
         JsonArray filehash = new JsonArray();
-        foreach (KeyValuePair<string, byte[]> file in Files())
+        foreach (KeyValuePair<string, string> file in Files())
         {
-            filehash.Add(new JsonObject { ["name"] = file.Key, ["crc"] = Crc32.HashToUInt32(file.Value), ["size"] = file.Value.Length });
+            byte[] bytes = Read(file.Value);
+            filehash.Add(new JsonObject { ["name"] = file.Key, ["crc"] = Crc32.HashToUInt32(bytes), ["size"] = bytes.Length });
         }
         return new JsonObject { ["filehash"] = filehash }.ToJsonString();
     }
