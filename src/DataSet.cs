@@ -544,6 +544,7 @@ public class DataSet
         if (!string.IsNullOrEmpty(www.error))
         {
             Debug.LogWarning("Load Notice Failed " + www.error);
+            www.Dispose();
             yield break;
         }
         notice = www.text;
@@ -611,6 +612,7 @@ public class DataSet
         Dictionary<string, UpdateFileInfo> filehash_server = new Dictionary<string, UpdateFileInfo>();
         filehash_local = new Dictionary<string, UpdateFileInfo>();
         NeedUpdateFileList = new List<UpdateFileInfo>();
+        NeedUpdateFileSize = 0;
 
 		Debug.Log ("Load Server FileHash");
 
