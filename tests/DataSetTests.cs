@@ -57,7 +57,6 @@ public class DataSetTests : EngineTest
         Assert.Equal(600 * 1024, new FileInfo(Path.Combine(data, "big.bin")).Length);
 
         Player.Reset();
-        DataSet.NeedUpdateFileSize = 0;
         File.Delete(Path.Combine(data, "crc.txt"));
         SaveLanguage(UserSetting.Langulage.simplified_chinese);
         StartEngine();

@@ -35,7 +35,6 @@ public class EngineTest : IDisposable
         Login.relogin = false;
         SDK.use_my_account = true;
         MessageMgr.handlers.Clear();
-        DataSet.NeedUpdateFileSize = 0;
         DataSet.localization = null;
         Application.persistentDataPath = data;
         game = new GameServer(game_port);
