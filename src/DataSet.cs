@@ -498,12 +498,12 @@ public class DataSet
 	//查找某个套装的所有部件
 	static List<int> FindSuitEquip(int suitId){
 		List<int> items = new List<int> ();
-		foreach (config_item item2 in item) {
-			if (item2.type == (int)ItemType.Equip)
+		foreach (config_item it in item) {
+			if (it.type == (int)ItemType.Equip)
 			{
-				config_equip itemEquip = GetEquip (item2.arg1);
+				config_equip itemEquip = GetEquip (it.arg1);
 				if (itemEquip.suit_id == suitId) {
-					items.Add (item2.id);
+					items.Add (it.id);
 				}
 			}
 		}
@@ -629,10 +629,10 @@ public class DataSet
             System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding(false);
             string strText = System.Text.Encoding.UTF8.GetString(www.bytes);
 
-            ServerFileList localFileInfos = Util.ToObject<ServerFileList>(strText);
-            for (int i = 0; i < localFileInfos.filehash.Length; i++)
+            ServerFileList serverFileInfos = Util.ToObject<ServerFileList>(strText);
+            for (int i = 0; i < serverFileInfos.filehash.Length; i++)
 			{
-                filehash_server[localFileInfos.filehash[i].name] = localFileInfos.filehash[i];
+                filehash_server[serverFileInfos.filehash[i].name] = serverFileInfos.filehash[i];
             }
             server_crc_data = www.bytes;
         }
@@ -683,10 +683,10 @@ public class DataSet
         }
         r.filehash = ufl.ToArray();
         byte[] newCrcFileBytes = Util.ToBytes(r);
-        FileStream fs2 = new FileStream(Engine.local_datapath + "crc.txt", FileMode.Create);
-        fs2.Write(newCrcFileBytes, 0, newCrcFileBytes.Length);
-        fs2.Flush();
-        fs2.Close();
+        FileStream fs = new FileStream(Engine.local_datapath + "crc.txt", FileMode.Create);
+        fs.Write(newCrcFileBytes, 0, newCrcFileBytes.Length);
+        fs.Flush();
+        fs.Close();
     }
 
     public static bool UpdateFileResult = false;
