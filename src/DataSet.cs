@@ -626,7 +626,6 @@ public class DataSet
                 yield break;
             }
 
-            System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding(false);
             string strText = System.Text.Encoding.UTF8.GetString(www.bytes);
 
             ServerFileList serverFileInfos = Util.ToObject<ServerFileList>(strText);
@@ -714,7 +713,6 @@ public class DataSet
             using (WWW www = new WWW(server_datapath + NeedUpdateFileList[i].name))
             {
                 yield return www;
-                byte[] bytes = null;
                 // On a failed download, the hashes of the files written so far are saved before
                 // stopping. A later run then only queues what is still missing.
                 if (!string.IsNullOrEmpty(www.error))
@@ -723,13 +721,12 @@ public class DataSet
                     SaveLocalFileHash();
                     yield break;
                 }
-                bytes = www.bytes;
+                byte[] bytes = www.bytes;
                 // Progress is taken before file i is written, so the first file reports 0% and the
                 // last reports (n-1)/n. With 4 files the reports are 0, 25, 50 and 75.
-                float percent = (float)i / (float)NeedUpdateFileList.Count;
+                float percent = (float)i / NeedUpdateFileList.Count;
                 up(percent, "Loading " + (int)(percent * 100) + "%");
-                string path;
-                path = local_datapath + NeedUpdateFileList[i].name;                
+                string path = local_datapath + NeedUpdateFileList[i].name;                
                 // Names may contain '/' subfolders, and these are created before the write.
                 int index = NeedUpdateFileList[i].name.LastIndexOf('/');
                 if (index != -1)

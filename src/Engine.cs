@@ -98,8 +98,7 @@ public class Engine : MonoBehaviour, IClientCallback
             {
                 ShowLogin();
             }
-            var appId = "YOUR_TALKINGDATA_APP_ID";
-            TalkingDataGA.OnStart(appId, SDK.platformName);
+            TalkingDataGA.OnStart("YOUR_TALKINGDATA_APP_ID", SDK.platformName);
         }
         else
         {
@@ -403,7 +402,7 @@ public class Engine : MonoBehaviour, IClientCallback
             return;
         }
         OnLoadLevelFinished = eventFinishLevel;
-        UIPanelLoading panelLoading = UIPanelMapLoading.Open();
+        UIPanelMapLoading.Open();
         _loadLevelOperation = Application.LoadLevelAsync(name);
     }
 
